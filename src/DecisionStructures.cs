@@ -15,7 +15,8 @@ namespace ShadowsOfMidgard
         Attack,
         CallForHelp,
         Investigate,
-        StrategicRetreat
+        StrategicRetreat,
+        WaitAndWatch
     }
 
     public struct MovementDirective

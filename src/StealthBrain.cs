@@ -960,7 +960,7 @@ namespace ShadowsOfMidgard
                 // Only charge at memorized position if there are no other signs of player presence
                 // (e.g., noise). This prevents the "charge when no visual" behavior.
                 data.CurrentAction = decision.CanSense 
-                    ? AIBehaviorAction.ChasePlayer 
+                    ? AIBehaviorAction.Pursue 
                     : AIBehaviorAction.Investigate;
             }
             else if (data.CurrentState == VanillaAlertness.Engaged)
