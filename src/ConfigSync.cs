@@ -47,8 +47,8 @@ namespace ShadowsOfMidgard
                     }
                 }
 
-                // Registration is skipped before networking exists; Init must be called again
-                // later, since nothing retries here.
+                // Registration is skipped before networking exists; the plug-in's Update calls
+                // Init again once ZRoutedRpc.instance exists.
                 if (ZRoutedRpc.instance == null)
                 {
                     ShadowsOfMidgard.Log.LogInfo("ConfigSync: ZRoutedRpc not ready; skipping config sync registration.");

@@ -42,8 +42,8 @@ namespace ShadowsOfMidgard
     }
 
     /// <summary>
-    /// ShouldAttack is the final gate in the StartAttack patch. AggressionLevel and FavorDefense
-    /// appear only in its debug log.
+    /// ShouldAttack is the final gate in the StartAttack patch. AggressionLevel reaches its
+    /// cooldown through AwarenessData; FavorDefense appears only in its debug log.
     /// </summary>
     public struct CombatDirective
     {

@@ -106,8 +106,8 @@ public class ShadowsOfMidgard : BaseUnityPlugin {
 					// Find ctor(string)
 					var ctor = harmonyType.GetConstructor(new Type[] { typeof(string) });
 					if (ctor != null) {
-						// The mod GUID becomes the Harmony id, which UnpatchSelf in OnDestroy uses
-						// to remove only this mod's patches.
+						// The mod GUID becomes the Harmony id, by which OnDestroy removes only this
+						// mod's patches.
 						_harmonyInstance = ctor.Invoke(new object[] { ModGUID });
 					} else {
 						Log.LogWarning("Harmony constructor(string) not found; skipping patching.");
@@ -296,6 +296,14 @@ public class ShadowsOfMidgard : BaseUnityPlugin {
 		Log.LogInfo("══════════════════════════════════════════════════");
 	}
 
+	// ZRoutedRpc exists only once a session starts, after Awake, so registration is retried
+	// each frame until it succeeds.
+	private void Update()
+	{
+		if (!ConfigSync.IsRegistered && ZRoutedRpc.instance != null)
+			ConfigSync.Init();
+	}
+
 	private void OnDestroy()
 	{
 		try {
@@ -314,6 +322,9 @@ public class ShadowsOfMidgard : BaseUnityPlugin {
 				var unpatch = type.GetMethod("UnpatchSelf", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 				if (unpatch != null) {
 					unpatch.Invoke(_harmonyInstance, null);
+				} else {
+					// Harmony versions without UnpatchSelf remove this mod's patches by its id.
+					type.GetMethod("UnpatchAll", new Type[] { typeof(string) })?.Invoke(_harmonyInstance, new object[] { ModGUID });
 				}
 			}
 		} catch (Exception ex) {

@@ -870,6 +870,7 @@ namespace ShadowsOfMidgard
             }
 
             decision.TargetPriority = data.TargetPriority;
+            data.AggressionLevel = decision.Combat.AggressionLevel;
             decision.Debug.AggressionLevel = decision.Combat.AggressionLevel;
         }
 

@@ -369,6 +369,9 @@ namespace ShadowsOfMidgard.Patches
                 catch { }
             }
 
+            BehaviorSystem.ExecuteAction(__instance, decision.RecommendedAction, player, decision);
+            BehaviorSystem.ExecuteCombat(__instance, __instance.GetComponent<Character>(), decision);
+
             // Always run vanilla pursuit logic alongside awareness updates
             return true;
         }
