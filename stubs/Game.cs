@@ -19,6 +19,7 @@ public class Character : MonoBehaviour
     public bool m_running;
     public Vector3 m_moveDir;
     private Vector3 m_velocity;
+    private readonly List<HitData> m_hitsToReactTo = new List<HitData>();
 
     public bool IsDead() => m_health <= 0f;
     public virtual bool IsPlayer() => false;
@@ -30,19 +31,23 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
 
+    /// <summary>Applies the hit at once; the hit reaction, OnDamaged, follows on the next frame.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         m_health -= hit.m_damage;
-        OnDamaged(hit);
+        m_hitsToReactTo.Add(hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDamaged(HitData hit) { }
 
-    /// <summary>Moves by the move direction at walk or run speed and keeps that velocity.</summary>
+    /// <summary>Reacts to the last frame's hits, then moves by the move direction at walk or run
+    /// speed and keeps that velocity.</summary>
     private void Update()
     {
+        foreach (var hit in m_hitsToReactTo) OnDamaged(hit);
+        m_hitsToReactTo.Clear();
         m_velocity = IsDead() ? Vector3.zero : m_moveDir * (m_running ? m_runSpeed : m_walkSpeed);
         transform.position += m_velocity * Time.deltaTime;
     }
@@ -304,6 +309,7 @@ public class EnvMan : MonoBehaviour
     public EnvSetup GetCurrentEnvironment() => m_currentEnvironment;
 
     private void Awake() => instance = this;
+    private void OnDestroy() => instance = null;
 }
 
 /// <summary>A square of ground of one biome, centred at its transform.</summary>
