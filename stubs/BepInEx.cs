@@ -21,12 +21,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = new Version(version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
