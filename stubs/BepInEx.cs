@@ -85,7 +85,7 @@ namespace BepInEx.Configuration
     {
         private readonly string m_path;
         private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
-        private readonly List<(string Section, string Key, string Value)> m_fileValues = new List<(string, string, string)>();
+        private readonly Dictionary<(string, string), string> m_fileValues = new Dictionary<(string, string), string>();
 
         public ConfigFile(string configPath)
         {
@@ -99,7 +99,7 @@ namespace BepInEx.Configuration
                 else if (line.Length > 0 && !line.StartsWith("#") && line.IndexOf('=') > 0)
                 {
                     int eq = line.IndexOf('=');
-                    m_fileValues.Add((section, line.Substring(0, eq).Trim(), line.Substring(eq + 1).Trim()));
+                    m_fileValues[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
                 }
             }
         }
@@ -112,10 +112,9 @@ namespace BepInEx.Configuration
             if (existing != null) return (ConfigEntry<T>)existing;
 
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, ConfigFile = this, Value = defaultValue };
-            var fromFile = m_fileValues.Find(v => v.Section == section && v.Key == key);
-            if (fromFile.Value != null)
+            if (m_fileValues.TryGetValue((section, key), out var fromFile))
             {
-                try { entry.Value = (T)Convert.ChangeType(fromFile.Value, typeof(T), CultureInfo.InvariantCulture); }
+                try { entry.Value = (T)Convert.ChangeType(fromFile, typeof(T), CultureInfo.InvariantCulture); }
                 catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException) { }
             }
             m_entries.Add(entry);
@@ -123,12 +122,11 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>Writes every entry back, and keeps the file's values that nothing has bound.</summary>
+        /// <summary>Writes every entry back.</summary>
         public void Save()
         {
             var sections = new List<string>();
             foreach (var e in m_entries) if (!sections.Contains(e.Section)) sections.Add(e.Section);
-            foreach (var v in m_fileValues) if (!sections.Contains(v.Section)) sections.Add(v.Section);
 
             var sb = new StringBuilder();
             foreach (var section in sections)
@@ -139,9 +137,6 @@ namespace BepInEx.Configuration
                     string value = e.BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture);
                     sb.Append("## ").AppendLine(e.Description).Append(e.Key).Append(" = ").AppendLine(value).AppendLine();
                 }
-                foreach (var v in m_fileValues)
-                    if (v.Section == section && !m_entries.Exists(e => e.Section == section && e.Key == v.Key))
-                        sb.Append(v.Key).Append(" = ").AppendLine(v.Value).AppendLine();
             }
             Directory.CreateDirectory(Path.GetDirectoryName(m_path));
             File.WriteAllText(m_path, sb.ToString());

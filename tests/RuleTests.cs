@@ -7,26 +7,23 @@ namespace ShadowsOfMidgard.Tests;
 /// and the awareness thresholds.</summary>
 public class RuleTests
 {
-    private static ItemDrop.ItemData Item(string name, float armor) =>
-        new ItemDrop.ItemData { m_equipped = true, m_shared = { m_name = name, m_armor = armor } };
-
     [Fact]
     public void ArmorProfiles_ReadMaterialWeightAndCamoFromTheItem()
     {
-        Assert.Equal(ArmorMaterial.Metal, ArmorProfileSystem.GetProfile(Item("Rule bronze greaves", 5f)).Material);
-        Assert.Equal(ArmorMaterial.Leather, ArmorProfileSystem.GetProfile(Item("Rule deer hide cap", 5f)).Material);
-        Assert.Equal(ArmorMaterial.Cloth, ArmorProfileSystem.GetProfile(Item("Rule linen shirt", 5f)).Material);
+        Assert.Equal(ArmorMaterial.Metal, ArmorProfileSystem.GetProfile(Session.Item("Rule bronze greaves", 5f)).Material);
+        Assert.Equal(ArmorMaterial.Leather, ArmorProfileSystem.GetProfile(Session.Item("Rule deer hide cap", 5f)).Material);
+        Assert.Equal(ArmorMaterial.Cloth, ArmorProfileSystem.GetProfile(Session.Item("Rule linen shirt", 5f)).Material);
 
-        Assert.Equal(ArmorWeight.Light, ArmorProfileSystem.GetProfile(Item("Rule weight 12", 12f)).Weight);
-        Assert.Equal(ArmorWeight.Medium, ArmorProfileSystem.GetProfile(Item("Rule weight 12.5", 12.5f)).Weight);
-        Assert.Equal(ArmorWeight.Medium, ArmorProfileSystem.GetProfile(Item("Rule weight 28", 28f)).Weight);
-        Assert.Equal(ArmorWeight.Heavy, ArmorProfileSystem.GetProfile(Item("Rule weight 28.5", 28.5f)).Weight);
+        Assert.Equal(ArmorWeight.Light, ArmorProfileSystem.GetProfile(Session.Item("Rule weight 12", 12f)).Weight);
+        Assert.Equal(ArmorWeight.Medium, ArmorProfileSystem.GetProfile(Session.Item("Rule weight 12.5", 12.5f)).Weight);
+        Assert.Equal(ArmorWeight.Medium, ArmorProfileSystem.GetProfile(Session.Item("Rule weight 28", 28f)).Weight);
+        Assert.Equal(ArmorWeight.Heavy, ArmorProfileSystem.GetProfile(Session.Item("Rule weight 28.5", 28.5f)).Weight);
 
-        Assert.True(ArmorProfileSystem.GetProfile(Item("Rule ghillie hood", 5f)).HasCamoTag);
-        Assert.False(ArmorProfileSystem.GetProfile(Item("Rule snow boots", 5f)).HasCamoTag);
+        Assert.True(ArmorProfileSystem.GetProfile(Session.Item("Rule ghillie hood", 5f)).HasCamoTag);
+        Assert.False(ArmorProfileSystem.GetProfile(Session.Item("Rule snow boots", 5f)).HasCamoTag);
 
-        var first = ArmorProfileSystem.GetProfile(Item("Rule shared name", 5f));
-        Assert.Same(first, ArmorProfileSystem.GetProfile(Item("Rule shared name", 40f)));
+        var first = ArmorProfileSystem.GetProfile(Session.Item("Rule shared name", 5f));
+        Assert.Same(first, ArmorProfileSystem.GetProfile(Session.Item("Rule shared name", 40f)));
         Assert.Equal(ArmorWeight.Light, first.Weight);
     }
 

@@ -73,8 +73,10 @@ public sealed class Session : IDisposable
         return Player.m_localPlayer;
     }
 
-    public static void Equip(Player player, string item, float armor) =>
-        player.GetInventory().m_items.Add(new ItemDrop.ItemData { m_equipped = true, m_shared = { m_name = item, m_armor = armor } });
+    public static ItemDrop.ItemData Item(string name, float armor) =>
+        new ItemDrop.ItemData { m_equipped = true, m_shared = { m_name = name, m_armor = armor } };
+
+    public static void Equip(Player player, string item, float armor) => player.GetInventory().m_items.Add(Item(item, armor));
 
     /// <summary>A creature at position facing the given point.</summary>
     public MonsterAI AddCreature(Vector3 position, Vector3 facing, string name = "Greyling")
