@@ -30,7 +30,7 @@ foreach (var (item, armor) in new[] { ("Leather tunic", 10f), ("Bronze helmet", 
 var creature = Spawn<Humanoid>("Raider", new Vector3(0f, 0f, 25f), Vector3.back);
 var ai = creature.gameObject.AddComponent<MonsterAI>();
 Spawn<Humanoid>("Scout", new Vector3(3f, 0f, 26f), Vector3.back).gameObject.AddComponent<MonsterAI>();
-var bush = new GameObject("Bush");
+var bush = new GameObject("Bush") { layer = LayerMask.NameToLayer("vegetation") };
 bush.AddComponent<Collider>().radius = 1.2f;
 
 // 3. The frame loop at 60 frames a second.

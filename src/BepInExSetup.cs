@@ -729,7 +729,7 @@ namespace ShadowsOfMidgard
             get
             {
                 if (_vegetationMask == -1)
-                    _vegetationMask = LayerMask.GetMask("Default", "piece", "piece_nonsolid", "static_solid", "terrain");
+                    _vegetationMask = LayerMask.GetMask("Default", "piece", "piece_nonsolid", "static_solid", "terrain", "vegetation");
                 return _vegetationMask;
             }
         }

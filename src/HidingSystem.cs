@@ -19,7 +19,7 @@ namespace ShadowsOfMidgard
             get
             {
                 if (_vegetationMask == -1)
-                    _vegetationMask = LayerMask.GetMask("Default", "piece", "piece_nonsolid", "static_solid");
+                    _vegetationMask = LayerMask.GetMask("Default", "piece", "piece_nonsolid", "static_solid", "vegetation");
                 return _vegetationMask;
             }
         }

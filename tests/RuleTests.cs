@@ -87,6 +87,11 @@ public class RuleTests
         session.AddCollider("Tall grass", player.transform.position, 0.5f);
         Assert.Equal(0.5f + 0.15f - 0.25f - 0.2f, VisibilitySystem.GetVisibility(player), 4);
 
+        player.transform.position = new Vector3(50f, 0f, 0f);
+        session.AddCollider("Tree", player.transform.position + Vector3.up * 5f, 1f, "vegetation");
+        session.AddCollider("Tall grass", player.transform.position, 0.5f, "vegetation");
+        Assert.Equal(0.5f + 0.15f - 0.25f - 0.2f, VisibilitySystem.GetVisibility(player), 4);
+
         session.Add("Weather", Vector3.zero).AddComponent<EnvMan>().m_currentEnvironment.m_name = "Rain";
         Assert.Equal(0f, VisibilitySystem.GetVisibility(player));
     }
@@ -126,6 +131,9 @@ public class RuleTests
 
         player.transform.position = new Vector3(0f, 0f, -5f);
         Assert.Equal(0.15f, HidingSystem.GetHidingFactor(player), 4);
+
+        session.AddCollider("Bush", player.transform.position, 1f, "vegetation");
+        Assert.Equal(0.55f, HidingSystem.GetHidingFactor(player), 4);
     }
 
     [Theory]

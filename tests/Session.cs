@@ -57,9 +57,9 @@ public sealed class Session : IDisposable
         return go;
     }
 
-    public GameObject AddCollider(string name, Vector3 position, float radius)
+    public GameObject AddCollider(string name, Vector3 position, float radius, string layer = "Default")
     {
-        var go = Add(name, position);
+        var go = Add(name, position, layer);
         go.AddComponent<Collider>().radius = radius;
         return go;
     }
