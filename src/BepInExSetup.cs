@@ -73,11 +73,12 @@ namespace ShadowsOfMidgard
             fillRect.anchorMin = new Vector2(0f, 0f);
             fillRect.anchorMax = new Vector2(0f, 1f);
             fillRect.pivot = new Vector2(0f, 0.5f);
-            // Insets the fill by one pixel on each side so the dark border stays visible;
-            // UpdateNoise subtracts the same 2 pixels from barWidth.
+            // Insets the fill by one pixel on each side so the dark border stays visible; the
+            // height delta of -2 keeps the vertical inset, and UpdateNoise subtracts the same 2
+            // pixels from barWidth.
             fillRect.offsetMin = new Vector2(1f, 1f);
             fillRect.offsetMax = new Vector2(1f, -1f);
-            fillRect.sizeDelta = new Vector2(0f, 0f);
+            fillRect.sizeDelta = new Vector2(0f, -2f);
         }
 
         /// <summary>
@@ -93,7 +94,7 @@ namespace ShadowsOfMidgard
 
             // For example, smoothNoise 0.5 gives 0.5 × 58 = 29 pixels of fill.
             float width = Mathf.Clamp01(smoothNoise) * (barWidth - 2f);
-            fillRect.sizeDelta = new Vector2(width, 0f);
+            fillRect.sizeDelta = new Vector2(width, -2f);
 
             // Three colour bands: green to yellow below 0.33, yellow to orange up to 0.66, orange
             // to red above. Each divisor is that band's width, so t runs from 0 to 1 inside its
@@ -329,9 +330,10 @@ namespace ShadowsOfMidgard
                 var parameters = _loadImageMethod.GetParameters().Length == 3
                     ? new object[] { tex, data, false }
                     : new object[] { tex, data };
-                // The bool LoadImage returns is ignored, so a texture comes back even when the
-                // data did not decode; only exceptions turn into null here.
-                _loadImageMethod.Invoke(null, parameters);
+                // Data that does not decode returns null, as an exception does, so the caller
+                // can fall back to the embedded copy.
+                if (!(bool)_loadImageMethod.Invoke(null, parameters))
+                    return null;
                 return tex;
             }
             catch (Exception ex)

@@ -656,11 +656,11 @@ namespace ShadowsOfMidgard
         /// </summary>
         private static void EvaluateNearbyAllies(MonsterAI ai, Character c, AwarenessData data, StealthConfigModel cfg)
         {
-            // Every collider in range is checked, and one creature with several colliders may be
-            // counted more than once. The creature's own colliders are skipped by the comparison
-            // with c.
+            // Every collider in range is checked, and a creature with several colliders is counted
+            // once. The creature's own colliders are skipped by the comparison with c.
             Collider[] colliders = Physics.OverlapSphere(c.transform.position, NEARBY_ALLY_RADIUS);
             int alliesNearby = 0;
+            var counted = new HashSet<Character>();
 
             foreach (var collider in colliders)
             {
@@ -670,7 +670,7 @@ namespace ShadowsOfMidgard
                 {
                     MonsterAI ally = nearby.GetComponent<MonsterAI>();
                     // Sleeping creatures are left out, so they never make IsPartOfGroup true.
-                    if (ally != null && !ally.IsSleeping())
+                    if (ally != null && !ally.IsSleeping() && counted.Add(nearby))
                     {
                         alliesNearby++;
                     }
