@@ -5,11 +5,11 @@ using UnityEngine;
 
 namespace ShadowsOfMidgard
 {
-    // PATCH-10: CENTRALIZED BEHAVIOR SYSTEM
+    // CENTRALIZED BEHAVIOR SYSTEM
     // All AI decision-making, combat execution, and group behavior flows through here
     
     /// <summary>
-    /// Executes AI behavior decisions made by AIBehaviorController.
+    /// Executes AI behavior decisions made by StealthBrain.
     /// Handles all AI state changes, combat actions, and group coordination.
     /// </summary>
     public static class BehaviorSystem
@@ -47,7 +47,7 @@ namespace ShadowsOfMidgard
         }
 
         /// <summary>
-        /// PATCH-17: Safely set AI target using vanilla BaseAI method
+        /// Safely set AI target using vanilla BaseAI method
         /// Updates both UnityEngine.Object field AND ZDO serialized state
         /// </summary>
         private static void SetAITarget(BaseAI ai, ZDOID targetId)
@@ -87,7 +87,7 @@ namespace ShadowsOfMidgard
         }
 
         /// <summary>
-        /// PATCH-11: Call nearby allies to investigate/attack a target
+        /// Call nearby allies to investigate/attack a target
         /// Simulates pack behavior by alerting other AI in range
         /// Uses proper AI targeting system instead of broken FindEnemy()
         /// </summary>
@@ -121,7 +121,7 @@ namespace ShadowsOfMidgard
                 if (monsterAI == null || monsterAI.IsSleeping())
                     continue;
 
-                // SAFEGUARD-07: Only perform writes/invokes when authoritative (server or single-player)
+                // Only perform writes/invokes when authoritative (server or single-player)
                 if (!AIAuthority.IsAuthoritative(monsterAI)) continue;
 
                 // Set the AI to target the player (using proper targeting system)
@@ -254,7 +254,7 @@ namespace ShadowsOfMidgard
                             Direction = moveDir,
                             Speed = decision.Movement.Speed,
                             ShouldRun = decision.Movement.ShouldRun,
-                            Strategy = MovementStrategy.TowardLastSeen  // NEW SEARCHING STATE - moving toward last known position
+                            Strategy = MovementStrategy.TowardLastSeen  // Moving toward last known position
                         };
                         ApplyMovement(ai, character, searchMovement);
                     }
@@ -327,7 +327,7 @@ namespace ShadowsOfMidgard
                 c.m_running = false;
             }
 
-            // DEBUG: Log when movement control is active (issue #3)
+            // DEBUG: Log when movement control is active
             try {
                 if (ShadowsOfMidgardConfig.DebugVision != null && ShadowsOfMidgardConfig.DebugVision.Value && ShadowsOfMidgardConfig.DebugAI != null && ShadowsOfMidgardConfig.DebugAI.Value) {
                     int frame = Time.frameCount;
@@ -340,7 +340,7 @@ namespace ShadowsOfMidgard
         // COMBAT EXECUTION
         /// <summary>
         /// Execute combat behavior for aggressive AI
-        /// PATCH-13: Combat AI with Persistence & Fatigue
+        /// Combat AI with Persistence & Fatigue
         /// </summary>
         public static void ExecuteCombat(MonsterAI ai, Character c, StealthDecision decision)
         {
@@ -355,7 +355,7 @@ namespace ShadowsOfMidgard
                 return;
 
             // COMBAT STANCE MANAGEMENT
-            // PATCH-13: Fatigue System makes AI proactively defensive
+            // Fatigue System makes AI proactively defensive
             if (decision.Combat.AggressionLevel < 0.3f)
             {
                 // Very unaggressive but still can fight

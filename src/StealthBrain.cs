@@ -76,7 +76,7 @@ namespace ShadowsOfMidgard
             public StealthDecision Decision;
         }
 
-        // Constants for behavior thresholds (replacing magic numbers)
+        // Constants for behavior thresholds
         private const float NEARBY_ALLY_RADIUS = 30f;
         private const float STRATEGIC_RETREAT_DISTANCE = 50f;
         private const float HEALTH_CRITICAL_THRESHOLD = 0.25f;

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace ShadowsOfMidgard.Patches
 {
     /// <summary>
-    /// Patch 1: Replace alertness access with shadow awareness.
+    /// Replace alertness access with shadow awareness.
     /// CRITICAL: Must prevent instant aggro at distance.
     /// ALLOW existing aggro to persist (leash behavior is separate).
     /// </summary>
@@ -47,7 +47,7 @@ namespace ShadowsOfMidgard.Patches
     }
 
     /// <summary>
-    /// Patch 1b: Immediately alert creature when hit by attack.
+    /// Immediately alert creature when hit by attack.
     /// </summary>
     [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
     public static class Character_Damage_Patch
@@ -90,7 +90,7 @@ namespace ShadowsOfMidgard.Patches
     }
 
     /// <summary>
-    /// Patch 1c: On damaged - escalate if already alerted.
+    /// On damaged - escalate if already alerted.
     /// </summary>
     [HarmonyPatch(typeof(Character), nameof(Character.OnDamaged))]
     public static class CharacterOnDamagedPatch
@@ -301,7 +301,7 @@ namespace ShadowsOfMidgard.Patches
     }
 
     /// <summary>
-    /// Patch 2: Replace hearing and vision with StealthBrain evaluation in UpdateAI.
+    /// Replace hearing and vision with StealthBrain evaluation in UpdateAI.
     /// </summary>
     [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI))]
     public static class MonsterAI_StealthBrain_UpdateAI_Patch
@@ -378,7 +378,7 @@ namespace ShadowsOfMidgard.Patches
     }
 
     /// <summary>
-    /// Patch 2b: Replace UpdateTarget with StealthBrain evaluation.
+    /// Replace UpdateTarget with StealthBrain evaluation.
     /// </summary>
     [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateTarget))]
     public static class MonsterAI_StealthBrain_UpdateTarget_Patch
