@@ -81,7 +81,7 @@ namespace ShadowsOfMidgard
         private const float STRATEGIC_RETREAT_DISTANCE = 50f;
         private const float HEALTH_CRITICAL_THRESHOLD = 0.25f;
         private const float HEALTH_LOW_THRESHOLD = 0.5f;
-        private const float STRATEGIC_RETREAT_COOLDOWN = 10f;
+        private const float SUSPICIOUS_SEARCH_RADIUS = 10f;
         private const float ALLY_CALL_COOLDOWN = 3f;
         private const int EVALUATION_SKIP = 5;
         private const int CACHE_CLEANUP_INTERVAL = 600; // 10 seconds at 60fps
@@ -730,7 +730,7 @@ namespace ShadowsOfMidgard
                             decision.Movement.Strategy = MovementStrategy.TowardLastSeen;
 
                             decision.SearchTarget = data.LastKnownPosition;
-                            decision.SearchRadius = STRATEGIC_RETREAT_COOLDOWN;
+                            decision.SearchRadius = SUSPICIOUS_SEARCH_RADIUS;
                         }
                         else
                         {
@@ -843,7 +843,7 @@ namespace ShadowsOfMidgard
                 decision.Combat.ShouldKeepDistance = true;
                 decision.Combat.AggressionLevel = 0.7f;
                 decision.Combat.FavorDefense = true;
-                decision.Combat.DamageThreshold = 0.5f;
+                decision.Combat.DamageThreshold = HEALTH_LOW_THRESHOLD;
 
                 data.TargetPriority = TargetPriority.Confirmed;
                 decision.ShouldPursue = true;
