@@ -556,7 +556,7 @@ namespace ShadowsOfMidgard
                 if (data == null)
                     continue;
                 
-                if ((int)data.CurrentState > (int)highest)
+                if (data.CurrentState > highest)
                     highest = data.CurrentState;
             }
 
@@ -774,9 +774,8 @@ namespace ShadowsOfMidgard
 
             // Base visibility plus the configured light penalty scaled by sun intensity
             float baseVis = 0.15f;
-            float lightExp = cfg.LightPenalty;
 
-            return Mathf.Clamp01(baseVis + lightExp * Mathf.Clamp01(intensity));
+            return Mathf.Clamp01(baseVis + cfg.LightPenalty * Mathf.Clamp01(intensity));
         }
 
         private static float ShadowBonus(Player p, StealthConfigModel cfg)

@@ -164,7 +164,7 @@ namespace ShadowsOfMidgard.Patches
             if (!AIAuthority.IsAuthoritative(ai))
                 return true;
 
-            Character character = __instance as Character;
+            Character character = __instance;
             if (character == null || character.IsDead())
                 return true;
 
@@ -283,7 +283,7 @@ namespace ShadowsOfMidgard.Patches
             ZNetView zn = c.GetComponent<ZNetView>();
             // The ZNetView key is preferred when present; otherwise the Character itself keys the
             // timer.
-            object key = (object)zn ?? (object)c;
+            object key = (object)zn ?? c;
             if (!_attackTimers.ContainsKey(key))
                 _attackTimers[key] = -999f;
             return _attackTimers[key];
@@ -295,7 +295,7 @@ namespace ShadowsOfMidgard.Patches
                 return;
 
             ZNetView zn = c.GetComponent<ZNetView>();
-            object key = (object)zn ?? (object)c;
+            object key = (object)zn ?? c;
             _attackTimers[key] = time;
         }
     }
